@@ -1,0 +1,6 @@
+namespace TestUtf8
+{
+    public class Ping
+    {
+    }
+}

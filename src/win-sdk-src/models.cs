@@ -97,7 +97,7 @@ namespace BelriLia.Sdk
         public string RequestId { get; }
         public bool IsSuccessStatusCode => StatusCode >= 200 && StatusCode <= 299;
 
-        public ApiResponse(int statusCode, string rawBody, JObject jsonBody, string requestId)
+        public ApiResponse(int statusCode, string rawBody, JObject jsonBody, string requestId = null)
         {
             StatusCode = statusCode;
             RawBody = rawBody;

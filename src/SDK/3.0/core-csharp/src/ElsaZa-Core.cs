@@ -139,7 +139,6 @@ namespace BelriLia.Sdk
             _eventReporter = new EventReporter(
                 new EventCache(ResolveEventQueuePath()),
                 UploadEvents,
-                failureLimit: 10,
                 staleDays: _config.EventStaleDays);
 
             ReportLaunchEventOncePerProcess();
@@ -3443,8 +3442,13 @@ namespace BelriLia.Sdk
             }
         }
 
-        private static void MaybeStoreAccessToken(string path, JObject jsonBody)
+        private void MaybeStoreAccessToken(string path, JObject jsonBody)
         {
+            string token = path == "/api/dev/auth/login" ? GetAccessTokenFromBody(jsonBody) : null;
+            if (!string.IsNullOrWhiteSpace(token))
+            {
+                _config.AccessToken = token;
+            }
         }
 
         private string GetAccessTokenFromBody(JObject jsonBody)

@@ -1246,8 +1246,8 @@ namespace BelriLia.Sdk
                     HttpMethod.Post,
                     "/api/v1/auth/logout",
                     body: null,
-                    accessToken: accessToken,
-                    debugToken: false,
+                    bearerToken: accessToken,
+                    attachAccessToken: false,
                     headers: DeviceHeader()).ConfigureAwait(false);
             }
 

@@ -1,0 +1,9 @@
+namespace BelriLia.Sdk
+{
+    public enum SessionChangeKind
+    {
+        Login,
+        Logout,
+        Expired
+    }
+}

@@ -11,7 +11,7 @@ namespace BelriLia.StandIn
     {
         private sealed class User
         {
-            public string Id;
+            public string Id, AppId;
             public int Type = 1;
             public string Provider = "anonymous";
             public string Phone, Email, Password, Nickname, Avatar, Locale, DeviceUid;
@@ -92,7 +92,8 @@ namespace BelriLia.StandIn
             {
                 RequireClient(r, true);
                 string uid = Need(r.Str("uid"), "uid");
-                User user = _users.Values.FirstOrDefault(u => u.DeviceUid == uid) ?? NewUser();
+                User user = _users.Values.FirstOrDefault(u => u.DeviceUid == uid && u.AppId == r.Str("appId")) ?? NewUser();
+                user.AppId = r.Str("appId");
                 user.DeviceUid = uid;
                 if (user.Type == 1) user.Provider = "device";
                 return Login(user, r, uid);

@@ -196,10 +196,12 @@ namespace BelriLia.Sdk.Tests
         }
     }
 
+    /// <summary>Records progress synchronously, and runs an action at each step.</summary>
     internal sealed class Steps : System.IProgress<int>
     {
         private readonly System.Collections.Generic.List<int> _steps;
-        public Steps(System.Collections.Generic.List<int> steps) { _steps = steps; }
-        public void Report(int value) { _steps.Add(value); }
+        private readonly System.Action _onStep;
+        public Steps(System.Collections.Generic.List<int> steps, System.Action onStep = null) { _steps = steps; _onStep = onStep; }
+        public void Report(int value) { _steps.Add(value); _onStep?.Invoke(); }
     }
 }

@@ -19,7 +19,7 @@ namespace BelriLia.Sdk
         public string AccessToken { get; set; }
 
         public string UserAgent { get; set; } = "BelriLia-CSharp-SDK/" + EventReporter.SdkVersion;
-        public int TimeoutSeconds { get; set; } = 30;
+        public int TimeoutSeconds { get; set; }
         public string BuyPageUrl { get; set; }
 
         public string PrivacyPolicyUrl { get; set; }

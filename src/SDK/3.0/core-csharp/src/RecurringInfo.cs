@@ -6,23 +6,15 @@ namespace BelriLia.Sdk
     public sealed class RecurringInfo
     {
         public string Status { get; set; }
-        public string Period { get; set; }
-        public string ExpiresAt { get; set; }
         public string ManageUrl { get; set; }
 
         /// <summary>Null when the body carries no recurring field.</summary>
         public static RecurringInfo Parse(JObject body)
         {
-            if (body == null) return null;
-            var info = new RecurringInfo
-            {
-                Status = body.Value<string>("recurring_status"),
-                Period = body.Value<string>("recurring_period"),
-                ExpiresAt = body.Value<string>("recurring_expires_at"),
-                ManageUrl = body.Value<string>("recurring_manage_url")
-            };
-            if (info.Status == null && info.Period == null && info.ExpiresAt == null && info.ManageUrl == null) return null;
-            return info;
+            string status = body?.Value<string>("recurring_status");
+            string manageUrl = body?.Value<string>("recurring_manage_url");
+            if (status == null && manageUrl == null) return null;
+            return new RecurringInfo { Status = status, ManageUrl = manageUrl };
         }
     }
 }

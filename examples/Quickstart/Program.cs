@@ -29,6 +29,11 @@ namespace Quickstart
             using (var client = new ElsaZaClient(config))
             {
                 BootstrapResult start = await client.BootstrapSessionAsync();
+                if (start.State == BootstrapState.LoggedIn && !client.IsLoggedIn)
+                {
+                    // The server refused the stored session while resuming it: start over.
+                    start = await client.BootstrapSessionAsync();
+                }
                 Console.WriteLine("session: " + start.State + ", user " + (client.CurrentUserId ?? "-"));
                 if (start.State == BootstrapState.ConfigError)
                 {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -211,6 +213,35 @@ namespace BelriLia.Sdk.Tests
                 Assert.Equal("LICENSE_NOT_FOUND", ApiErrorText.ServerErrorOf(refused));
                 Assert.Equal("403：no licence for this user", ApiErrorText.Format(refused));
                 Assert.Equal(ApiErrorCode.Unknown, client.Execute(null).Error.Code);
+            }
+        }
+
+        [Fact]
+        public void Job11_ExecuteReturnsOnABlockedUiThread()
+        {
+            using (var client = Client())
+            {
+                ApiResult result = null;
+                var ui = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new QueueOnlyContext());
+                    result = client.Execute(() => client.FetchAppConfigAsync());
+                }) { IsBackground = true };
+                ui.Start();
+                Assert.True(ui.Join(TimeSpan.FromSeconds(10)), "Execute did not return on a thread whose context never runs posted work");
+                Assert.True(result.Success);
+                Assert.Equal(client.Config.AppId, (string)client.AppConfig["appId"]);
+            }
+        }
+
+        /// <summary>Like a UI thread blocked in Execute: posted work is queued and never run.</summary>
+        private sealed class QueueOnlyContext : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<SendOrPostCallback> _queued = new ConcurrentQueue<SendOrPostCallback>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                _queued.Enqueue(d);
             }
         }
 

@@ -735,7 +735,7 @@ namespace BelriLia.Sdk
                 throw new InvalidOperationException("AppId is required to fetch app-config.");
             }
             string path = "/api/v1/apps/" + Uri.EscapeDataString(scopeId) + "/app-config";
-            ApiResponse response = await SendRequestAsync(HttpMethod.Get, path, null, null, false, null, CancellationToken.None);
+            ApiResponse response = await SendRequestAsync(HttpMethod.Get, path, null, null, false, null, CancellationToken.None).ConfigureAwait(false);
             if (response != null && response.IsSuccessStatusCode && response.JsonBody != null)
             {
                 ApplyAppConfig(response.JsonBody);
@@ -878,7 +878,7 @@ namespace BelriLia.Sdk
                 throw new InvalidOperationException("AppId is required to fetch ads.");
             }
             string path = "/api/v1/apps/" + Uri.EscapeDataString(appId) + "/ads?lang=" + Uri.EscapeDataString(AdsLanguage);
-            ApiResponse response = await SendRequestAsync(HttpMethod.Get, path, null, null, false, null, CancellationToken.None);
+            ApiResponse response = await SendRequestAsync(HttpMethod.Get, path, null, null, false, null, CancellationToken.None).ConfigureAwait(false);
             if (response != null && response.IsSuccessStatusCode && response.JsonBody != null)
             {
                 ApplyAds(response.JsonBody);

@@ -50,7 +50,7 @@ namespace BelriLia.StandIn
             });
             Map("POST", "/api/v1/orders", r =>
             {
-                User user = UserOrNull(r);
+                User user = r.Str("lookupKey") == _settings.RechargeLookupKey ? RequireUser(r) : UserOrNull(r);
                 if (!string.IsNullOrWhiteSpace(r.Str("couponCode"))) throw new StandInError(404, "COUPON_NOT_FOUND");
                 var order = new Order
                 {

@@ -34,7 +34,10 @@ namespace BelriLia.Sdk.Tests
                 Assert.Equal(123, (int)guest["amountCents"]);
                 Assert.Equal(JTokenType.Null, guest["userId"].Type);
                 Assert.Equal("CANCELLED", (string)(await client.MockCancelledAsync((string)guest["orderId"])).JsonBody["status"]);
-                Assert.Equal("wallet", (string)(await client.CreateRechargeOrderAsync(appId, "recharge", 500, "mock")).JsonBody["grantKind"]);
+                client.Config.AccessToken = client.Account.AccessToken;
+                JObject recharge = (await client.CreateRechargeOrderAsync(appId, "recharge", 500, "mock")).JsonBody;
+                Assert.Equal("wallet", (string)recharge["grantKind"]);
+                Assert.Equal(auth.UserId, (string)recharge["userId"]);
 
                 client.FlushEvents();
                 WaitUntil(() => client.PendingEventCount() == 0);

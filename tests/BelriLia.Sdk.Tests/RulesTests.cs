@@ -36,7 +36,7 @@ namespace BelriLia.Sdk.Tests
             Assert.Null(ErrorText.ServerErrorText("NOT_A_KNOWN_CODE"));
 
             ErrorText.Language = "ja";
-            Assert.Equal("上传已取消", ErrorText.T("err.upload_cancelled"));
+            Assert.Equal("アップロードがキャンセルされました。", ErrorText.T("err.upload_cancelled"));
             Assert.False(ErrorText.IsRightToLeft);
             Assert.Equal("en", ErrorText.WebLanguageCode);
 

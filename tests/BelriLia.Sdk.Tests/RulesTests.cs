@@ -40,6 +40,11 @@ namespace BelriLia.Sdk.Tests
             Assert.False(ErrorText.IsRightToLeft);
             Assert.Equal("en", ErrorText.WebLanguageCode);
 
+            ErrorText.Language = "th-TH";
+            Assert.Equal("ยกเลิกการอัปโหลดแล้ว", ErrorText.T("err.upload_cancelled"));
+            ErrorText.Language = "fil";
+            Assert.Equal("Kinansela ang pag-upload.", ErrorText.T("err.upload_cancelled"));
+
             ErrorText.Language = "he";
             Assert.Equal("Upload cancelled.", ErrorText.T("err.upload_cancelled"));
             Assert.True(ErrorText.IsRightToLeft);

@@ -15,7 +15,7 @@ namespace BelriLia.Sdk
     {
         public static readonly string[] LanguageCodes = new[]
         {
-            "zh-CN", "en", "zh-HK", "ja", "ko", "id", "fil", "th", "es-ES",
+            "zh-CN", "en", "zh-HK", "ja", "ko", "id", "fil-PH", "th", "es-ES",
             "es-MX", "pt-BR", "ar-SA", "ar-MA", "hi", "fr-FR", "fr-CA",
             "de-DE", "de-CH", "nl-BE", "sv-SE", "it-IT", "fi-FI", "cs-CZ",
             "ru", "tr", "ms-MY", "mt-MT", "vi"
@@ -122,6 +122,7 @@ namespace BelriLia.Sdk
                 case "fil": return "fil-PH";
                 case "sv": return "sv-SE";
                 case "ja": return "ja";
+                case "th": return "th";
                 case "ko": return "ko";
                 case "ru": return "ru";
                 case "it": return "it-IT";

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Newtonsoft.Json;
@@ -52,7 +53,7 @@ namespace BelriLia.Sdk
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 JObject wrap = new JObject
                 {
-                    ["fetchedAt"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                    ["fetchedAt"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
                     ["body"] = raw
                 };
                 File.WriteAllText(path, wrap.ToString(Formatting.None), new UTF8Encoding(false));

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -31,6 +33,15 @@ namespace BelriLia.Sdk.Tests
             using (var again = new ElsaZaClient(config))
             {
                 Assert.Equal(1, again.PendingEventCount());
+            }
+            using (var shared = new HttpClient())
+            {
+                shared.GetAsync(config.BaseUrl).Wait();
+                TimeSpan timeout = shared.Timeout;
+                using (new ElsaZaClient(Config(), shared))
+                {
+                    Assert.Equal(timeout, shared.Timeout);
+                }
             }
         }
 
@@ -146,7 +157,16 @@ namespace BelriLia.Sdk.Tests
                 Assert.True(client.TriggerEvent("opened", new JObject { ["screen"] = "main", ["token"] = "x", ["nested"] = new JObject() }));
                 Assert.True(client.TriggerEventKV("clicked", "button", "buy", "dangling"));
                 Assert.True(client.TriggerEventLaunch(new JObject { ["cold_start"] = false }));
-                Assert.True(client.TriggerEventCrash("boom", "at Main()"));
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+                try
+                {
+                    Assert.True(client.TriggerEventCrash("boom", "at Main()"));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
                 client.FlushEvents();
                 WaitUntil(() => client.PendingEventCount() == 0);
                 var mine = Server.Events.Where(e => (string)e["appId"] == client.Config.AppId).ToList();
@@ -155,6 +175,7 @@ namespace BelriLia.Sdk.Tests
                 Assert.Equal(new JObject { ["screen"] = "main" }.ToString(), opened["properties"].ToString());
                 Assert.False((bool)mine.First(e => (string)e["eventName"] == "app_launch")["properties"]["cold_start"]);
                 Assert.Equal("boom", (string)mine.First(e => (string)e["eventName"] == "app_crash")["properties"]["error"]);
+                Assert.Equal(DateTime.UtcNow.Year, ((DateTime)mine.First(e => (string)e["eventName"] == "app_crash")["createdAt"]).Year);
             }
         }
 

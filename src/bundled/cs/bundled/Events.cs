@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -338,7 +339,7 @@ namespace BelriLia.Sdk
                 EventId = NewEventId(),
                 EventName = eventName.Trim(),
                 Properties = Sanitize(properties),
-                CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 SdkVersion = SdkVersion
             });
             Flush();
@@ -410,7 +411,7 @@ namespace BelriLia.Sdk
                 EventId = NewEventId(),
                 EventName = EventAppCrash,
                 Properties = Sanitize(properties),
-                CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                CreatedAt = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 SdkVersion = SdkVersion
             };
             _cache.Add(record);

@@ -115,14 +115,13 @@ namespace BelriLia.Sdk
             {
                 _httpClient = new HttpClient();
                 _ownsHttpClient = true;
+                _httpClient.Timeout = TimeSpan.FromSeconds(Math.Max(5, _config.TimeoutSeconds));
             }
             else
             {
                 _httpClient = httpClient;
                 _ownsHttpClient = false;
             }
-
-            _httpClient.Timeout = TimeSpan.FromSeconds(Math.Max(5, _config.TimeoutSeconds));
 
             DeviceId = DeviceIdentity.Resolve();
             DeviceName = _config.DeviceName;

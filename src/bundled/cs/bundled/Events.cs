@@ -492,7 +492,10 @@ namespace BelriLia.Sdk
             {
                 lock (_gate)
                 {
-                    _worker = null;
+                    if (_worker == Thread.CurrentThread)
+                    {
+                        _worker = null;
+                    }
                 }
 
                 if (attempted)

@@ -444,9 +444,9 @@ namespace BelriLia.Sdk
                     ReportUnhandled(args.Exception);
                     try
                     {
-                        if (Application.MessageLoop)
+                        if (Application.MessageLoop && new ThreadExceptionDialog(args.Exception).ShowDialog() == DialogResult.Abort)
                         {
-                            new ThreadExceptionDialog(args.Exception).ShowDialog();
+                            Application.Exit();
                         }
                     }
                     catch (Exception)
@@ -1268,6 +1268,10 @@ namespace BelriLia.Sdk
 
         public void Dispose()
         {
+            lock (CrashGate)
+            {
+                CrashReporters.Remove(_eventReporter);
+            }
             if (_ownsHttpClient)
             {
                 _httpClient.Dispose();

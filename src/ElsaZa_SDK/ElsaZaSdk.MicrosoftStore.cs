@@ -93,7 +93,7 @@ namespace BelriLia.Sdk
         [DllImport("kernelbase.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = false)]
         private static extern int GetStagedPackageOrigin(string packageFullName, out int origin);
 
-        [DllImport("kernel32.dll", EntryPoint = "GetStagedPackageOriginFromKernel32", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = false)]
+        [DllImport("kernel32.dll", EntryPoint = "GetStagedPackageOrigin", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = false)]
         private static extern int GetStagedPackageOriginFromKernel32(string packageFullName, out int origin);
 
         public static bool IsWindows

@@ -32,7 +32,7 @@ namespace BelriLia.Sdk
                         if (!string.IsNullOrWhiteSpace(stored)) return stored;
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { return Guid.NewGuid().ToString("N"); }
                 string deviceId = Guid.NewGuid().ToString("N");
                 try
                 {

@@ -83,10 +83,14 @@ namespace BelriLia.Sdk
         private static object Wmi(string className, string property)
         {
             using (var searcher = new ManagementObjectSearcher("SELECT " + property + " FROM " + className))
+            using (ManagementObjectCollection rows = searcher.Get())
             {
-                foreach (ManagementBaseObject row in searcher.Get())
+                foreach (ManagementBaseObject row in rows)
                 {
-                    return row[property];
+                    using (row)
+                    {
+                        return row[property];
+                    }
                 }
             }
             return null;

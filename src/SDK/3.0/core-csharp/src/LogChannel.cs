@@ -128,7 +128,7 @@ namespace BelriLia.Sdk
                 lock (WriteGate)
                 {
                     System.IO.Directory.CreateDirectory(Directory);
-                    if (File.Exists(path) && new FileInfo(path).Length + line.Length > MaxBytes) RollOver(path);
+                    if (File.Exists(path) && new FileInfo(path).Length + Encoding.UTF8.GetByteCount(line) > MaxBytes) RollOver(path);
                     File.AppendAllText(path, line, new UTF8Encoding(false));
                 }
             }

@@ -58,7 +58,7 @@ namespace BelriLia.Sdk
                 AppDataPaths.MigrateLegacyFile(AppId, "auth-session.json");
             }
 
-            _storePath = storePath ?? DefaultStorePath();
+            _storePath = string.IsNullOrWhiteSpace(storePath) ? DefaultStorePath() : storePath;
             DeviceId = client.DeviceId;
             DeviceName = string.IsNullOrWhiteSpace(deviceName) ? client.DeviceName : DeviceInfo.ComposeDeviceName(deviceName);
             if (string.IsNullOrWhiteSpace(client.DeviceName) && !string.IsNullOrWhiteSpace(DeviceName))

@@ -2,6 +2,7 @@
 // from the apps and orders this server holds.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -88,7 +89,7 @@ namespace BelriLia.StandIn
                     case "overview":
                         return new JObject { ["orders"] = orders.Count, ["paidOrders"] = paid.Count, ["revenueCents"] = paid.Sum(o => o.AmountCents), ["refundedCents"] = orders.Where(o => o.Status == "REFUNDED").Sum(o => o.AmountCents) };
                     case "revenue":
-                        return new JObject { ["totalCents"] = paid.Sum(o => o.AmountCents), ["days"] = new JArray(paid.GroupBy(o => o.CreatedAt.ToString("yyyy-MM-dd")).Select(g => new JObject { ["date"] = g.Key, ["cents"] = g.Sum(o => o.AmountCents) })) };
+                        return new JObject { ["totalCents"] = paid.Sum(o => o.AmountCents), ["days"] = new JArray(paid.GroupBy(o => o.CreatedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).Select(g => new JObject { ["date"] = g.Key, ["cents"] = g.Sum(o => o.AmountCents) })) };
                     case "users":
                         return new JObject { ["buyers"] = orders.Where(o => o.UserId != null).Select(o => o.UserId).Distinct().Count(), ["payingUsers"] = paid.Where(o => o.UserId != null).Select(o => o.UserId).Distinct().Count() };
                     default:
@@ -147,8 +148,8 @@ namespace BelriLia.StandIn
             string from = r.Query["from"], to = r.Query["to"], status = r.Query["status"];
             return _orders.Values.Where(o => (string.IsNullOrEmpty(appId) || o.AppId == appId)
                 && (string.IsNullOrEmpty(status) || o.Status == status)
-                && (string.IsNullOrEmpty(from) || string.CompareOrdinal(o.CreatedAt.ToString("yyyy-MM-dd"), from) >= 0)
-                && (string.IsNullOrEmpty(to) || string.CompareOrdinal(o.CreatedAt.ToString("yyyy-MM-dd"), to) <= 0));
+                && (string.IsNullOrEmpty(from) || string.CompareOrdinal(o.CreatedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), from) >= 0)
+                && (string.IsNullOrEmpty(to) || string.CompareOrdinal(o.CreatedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to) <= 0));
         }
 
         private IEnumerable<JObject> Transactions(Req r)

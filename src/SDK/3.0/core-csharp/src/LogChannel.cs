@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -111,7 +112,7 @@ namespace BelriLia.Sdk
             try
             {
                 System.IO.Directory.CreateDirectory(GetCrashDirectory());
-                string path = Path.Combine(GetCrashDirectory(), "crash-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + ".log");
+                string path = Path.Combine(GetCrashDirectory(), "crash-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture) + ".log");
                 File.WriteAllText(path, (AppName ?? string.Empty) + " " + DateTime.UtcNow.ToString("o") + Environment.NewLine + exception, new UTF8Encoding(false));
             }
             catch (Exception) { }
@@ -122,7 +123,7 @@ namespace BelriLia.Sdk
             if (!FileLog) return;
             try
             {
-                string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + level + "/" + tag + ": " + message
+                string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + level + "/" + tag + ": " + message
                     + (exception == null ? string.Empty : Environment.NewLine + exception) + Environment.NewLine;
                 string path = Path.Combine(Directory, _fileName);
                 lock (WriteGate)

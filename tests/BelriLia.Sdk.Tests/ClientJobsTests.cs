@@ -16,7 +16,7 @@ namespace BelriLia.Sdk.Tests
     public class ClientJobsTests
     {
         [Fact]
-        public void Job01_CreateClient()
+        public async Task Job01_CreateClient()
         {
             string logs = TempDir();
             ElsaZaConfig config = Config();
@@ -36,7 +36,7 @@ namespace BelriLia.Sdk.Tests
             }
             using (var shared = new HttpClient())
             {
-                shared.GetAsync(config.BaseUrl).Wait();
+                await shared.GetAsync(config.BaseUrl);
                 TimeSpan timeout = shared.Timeout;
                 using (new ElsaZaClient(Config(), shared))
                 {

@@ -242,9 +242,9 @@ namespace BelriLia.Sdk
 
                 string name = part.Substring(0, equalsIndex).ToLowerInvariant().Replace("_", string.Empty);
                 bool sensitive = false;
-                foreach (string part2 in SensitiveQueryParts)
+                foreach (string sensitivePart in SensitiveQueryParts)
                 {
-                    if (name.IndexOf(part2, StringComparison.Ordinal) >= 0)
+                    if (name.IndexOf(sensitivePart, StringComparison.Ordinal) >= 0)
                     {
                         sensitive = true;
                         break;
@@ -276,7 +276,7 @@ namespace BelriLia.Sdk
 
         public bool TriggerEventLaunch(JObject properties = null)
         {
-            return _eventReporter.TriggerEvent("app_launch", MergeLaunchProperties(properties));
+            return _eventReporter.TriggerEvent(EventReporter.EventAppLaunch, MergeLaunchProperties(properties));
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace BelriLia.Sdk
             {
                 properties["stack"] = Trim(stack, 4000);
             }
-            return _eventReporter.TriggerEvent("app_crash", properties);
+            return _eventReporter.TriggerEvent(EventReporter.EventAppCrash, properties);
         }
 
         public void FlushEvents()
@@ -406,7 +406,7 @@ namespace BelriLia.Sdk
             }
             try
             {
-                _eventReporter.TriggerEvent("app_launch", MergeLaunchProperties(null));
+                _eventReporter.TriggerEvent(EventReporter.EventAppLaunch, MergeLaunchProperties(null));
             }
             catch (Exception)
             {
@@ -899,7 +899,7 @@ namespace BelriLia.Sdk
             }
             var queryParts = new List<string>();
             string tz = string.IsNullOrWhiteSpace(timezone) ? TimeZoneInfo.Local.Id : timezone;
-            string region2 = string.IsNullOrWhiteSpace(region) ? System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName : region;
+            string regionName = string.IsNullOrWhiteSpace(region) ? System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName : region;
             string loc = string.IsNullOrWhiteSpace(locale) ? System.Globalization.CultureInfo.CurrentUICulture.Name : locale;
             string mk = string.IsNullOrWhiteSpace(market) ? _config.Market : market;
             List<string> supported = NormalizeMarkets(supportedMarkets);
@@ -907,9 +907,9 @@ namespace BelriLia.Sdk
             {
                 queryParts.Add("timezone=" + Uri.EscapeDataString(tz.Trim()));
             }
-            if (!string.IsNullOrWhiteSpace(region2))
+            if (!string.IsNullOrWhiteSpace(regionName))
             {
-                queryParts.Add("region=" + Uri.EscapeDataString(region2.Trim()));
+                queryParts.Add("region=" + Uri.EscapeDataString(regionName.Trim()));
             }
             if (!string.IsNullOrWhiteSpace(loc))
             {
@@ -2621,7 +2621,7 @@ namespace BelriLia.Sdk
             {
                 return string.Empty;
             }
-            var sb = new System.Text.StringBuilder(raw.Length);
+            var sb = new StringBuilder(raw.Length);
             foreach (char c in raw)
             {
                 if (!char.IsControl(c))
@@ -3300,15 +3300,15 @@ namespace BelriLia.Sdk
                     using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, cancellationToken))
                     using (HttpResponseMessage response = await _httpClient.SendAsync(request, linked.Token).ConfigureAwait(false))
                     {
-                        string content2 = response.Content == null
+                        string responseText = response.Content == null
                             ? string.Empty
                             : await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         JObject jsonBody = null;
-                        if (!string.IsNullOrWhiteSpace(content2) && content2.TrimStart().StartsWith("{"))
+                        if (!string.IsNullOrWhiteSpace(responseText) && responseText.TrimStart().StartsWith("{"))
                         {
                             try
                             {
-                                jsonBody = JToken.Parse(content2) as JObject;
+                                jsonBody = JToken.Parse(responseText) as JObject;
                             }
                             catch
                             {
@@ -3316,7 +3316,7 @@ namespace BelriLia.Sdk
                             }
                         }
                         LogExchange("POST", path, (int)response.StatusCode, watch, null);
-                        return new ApiResponse((int)response.StatusCode, content2, jsonBody, GetRequestId(response, jsonBody));
+                        return new ApiResponse((int)response.StatusCode, responseText, jsonBody, GetRequestId(response, jsonBody));
                     }
                 }
             }
@@ -3484,8 +3484,8 @@ namespace BelriLia.Sdk
             {
                 return null;
             }
-            JToken value2 = meta["requestId"];
-            return value2 == null ? null : value2.ToString();
+            JToken requestId = meta["requestId"];
+            return requestId == null ? null : requestId.ToString();
         }
 
         private ApiError MapHttpError(ApiResponse response)

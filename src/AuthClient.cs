@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -394,7 +395,7 @@ namespace BelriLia.Sdk
         /// <summary>Report startup resume for a stored session at most once per AuthClient instance.</summary>
         public async Task<ApiResponse> NotifySessionResumeOnceAsync()
         {
-            if (System.Threading.Interlocked.Exchange(ref _sessionResumeReported, 1) == 1)
+            if (Interlocked.Exchange(ref _sessionResumeReported, 1) == 1)
             {
                 return _sessionResumeResponse ?? SessionResumeSkipped();
             }
@@ -437,37 +438,34 @@ namespace BelriLia.Sdk
             {
                 return SessionResumeSkipped();
             }
-            var items = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                _resumeQueue.Load(),
+            var items = _resumeQueue.Load().Where(
                 item =>
                 {
                     object resumeUserId;
                     return Convert.ToString(item.TryGetValue("userId", out resumeUserId) ? resumeUserId : null) == userId;
-                }));
+                }).ToList();
             _resumeQueue.Save(items);
             if (items.Count == 0)
             {
                 return SessionResumeSkipped();
             }
-            var batch = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(items, 50));
+            var batch = items.Take(50).ToList();
             var response = await SessionResumeBatchAsync(batch).ConfigureAwait(false);
             if (response.IsSuccessStatusCode || (response.StatusCode >= 400 && response.StatusCode < 500))
             {
-                var sent = new HashSet<string>(System.Linq.Enumerable.Select(
-                    batch,
+                var sent = new HashSet<string>(batch.Select(
                     item =>
                     {
                         object eventId;
                         return Convert.ToString(item.TryGetValue("eventId", out eventId) ? eventId : null);
                     }));
-                var remaining = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                    items,
+                var remaining = items.Where(
                     item =>
                     {
                         object eventId;
                         var id = Convert.ToString(item.TryGetValue("eventId", out eventId) ? eventId : null);
                         return !sent.Contains(id);
-                    }));
+                    }).ToList();
                 _resumeQueue.Save(remaining);
             }
             return response;
@@ -600,7 +598,7 @@ namespace BelriLia.Sdk
             {
                 return new Dictionary<string, string>
                 {
-                    { "X-Device-Id", DeviceId },
+                    { ElsaZaClient.DeviceIdHeaderName, DeviceId },
                 };
             }
             return null;
@@ -1386,8 +1384,7 @@ namespace BelriLia.Sdk
         /// <summary>Mark the signed-in user's notices as read. Omit <paramref name="noticeIds"/> to mark every unread notice.</summary>
         public Task<ApiResponse> MarkUserNoticesReadAsync(IEnumerable<string> noticeIds = null)
         {
-            var ids = noticeIds == null ? null : System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(noticeIds, id => !string.IsNullOrWhiteSpace(id)));
+            var ids = noticeIds == null ? null : noticeIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToList();
             object body = ids != null && ids.Count > 0
                 ? new Dictionary<string, object> { { "noticeIds", ids } }
                 : new Dictionary<string, object>();

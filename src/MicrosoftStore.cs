@@ -446,7 +446,7 @@ namespace BelriLia.Sdk
             }
             if (method == null)
             {
-                throw new System.MissingMethodException(type.FullName, name);
+                throw new MissingMethodException(type.FullName, name);
             }
             return method.Invoke(target, null);
         }

@@ -20,11 +20,11 @@ namespace BelriLia.Sdk.Tests
         public override void OnSessionExpired() { Calls.Add("expired"); }
     }
 
-    /// <summary>Jobs 15–28: the account, through AuthClient.</summary>
+    /// <summary>The account, through AuthClient.</summary>
     public class AccountJobsTests
     {
         [Fact]
-        public async Task Job15_ClientTokenMintedOnceAndKept()
+        public async Task ClientTokenMintedOnceAndKept()
         {
             ElsaZaConfig config = Config();
             string mint = "POST /api/v1/apps/" + config.AppId + "/client-session";
@@ -44,7 +44,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job16_AnonymousAndDeviceLogin()
+        public async Task AnonymousAndDeviceLogin()
         {
             using (var client = Client(c => c.DeviceName = "  Work PC  "))
             {
@@ -64,7 +64,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job17_CaptchaAndCodes()
+        public async Task CaptchaAndCodes()
         {
             using (var client = Client())
             {
@@ -85,7 +85,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job18_RegisterLoginReset()
+        public async Task RegisterLoginReset()
         {
             using (var client = Client())
             {
@@ -111,7 +111,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job19_BindUnbindUpgradeMerge()
+        public async Task BindUnbindUpgradeMerge()
         {
             string target = NewEmail();
             using (var owner = Client())
@@ -140,7 +140,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job20_Password()
+        public async Task Password()
         {
             using (var client = Client())
             {
@@ -159,7 +159,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job21_DeleteAccount()
+        public async Task DeleteAccount()
         {
             using (var client = Client())
             {
@@ -177,7 +177,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job22_SessionLifecycle()
+        public async Task SessionLifecycle()
         {
             using (var client = Client())
             {
@@ -204,7 +204,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job23_SessionResume()
+        public async Task SessionResume()
         {
             using (var client = Client())
             {
@@ -217,7 +217,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job24_Profile()
+        public async Task Profile()
         {
             using (var client = Client())
             {
@@ -241,7 +241,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job25_Devices()
+        public async Task Devices()
         {
             using (var client = Client())
             {
@@ -259,7 +259,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job26_Notices()
+        public async Task Notices()
         {
             using (var client = Client())
             {
@@ -281,7 +281,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job27_WebLoginPage()
+        public async Task WebLoginPage()
         {
             using (var web = Client())
             using (var client = Client(c => c.AppDisplayName = "My\u0007 App"))
@@ -304,7 +304,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job28_RawAuthorisedCall()
+        public async Task RawAuthorisedCall()
         {
             using (var client = Client())
             {

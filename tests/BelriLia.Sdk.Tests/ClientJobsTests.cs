@@ -12,11 +12,11 @@ using static BelriLia.Sdk.Tests.Harness;
 
 namespace BelriLia.Sdk.Tests
 {
-    /// <summary>Jobs 1–14: the client and the app (job 12's texts are in RulesTests).</summary>
+    /// <summary>The client and the app (the language texts are in RulesTests).</summary>
     public class ClientJobsTests
     {
         [Fact]
-        public async Task Job01_CreateClient()
+        public async Task CreateClient()
         {
             string logs = TempDir();
             ElsaZaConfig config = Config();
@@ -46,7 +46,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job02_AppConfigAndLoginMethods()
+        public async Task AppConfigAndLoginMethods()
         {
             using (var client = Client())
             {
@@ -68,7 +68,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job03_StartupSession()
+        public async Task StartupSession()
         {
             using (var client = Client())
             {
@@ -83,7 +83,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job04_LegalPages()
+        public async Task LegalPages()
         {
             using (var client = Client())
             {
@@ -96,7 +96,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job05_AdsCachedAcrossRestarts()
+        public async Task AdsCachedAcrossRestarts()
         {
             ElsaZaConfig config = Config();
             using (var client = new ElsaZaClient(config))
@@ -116,7 +116,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job06_ServerFeatures()
+        public async Task ServerFeatures()
         {
             using (var client = Client())
             {
@@ -127,7 +127,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job07_CountryAndPurchaseRouting()
+        public async Task CountryAndPurchaseRouting()
         {
             using (var client = Client(c => { c.PurchaseRouting = true; c.Market = "microsoft"; c.PurchaseSupportedMarkets = new[] { "Standard", "microsoft", "standard" }; }))
             {
@@ -147,7 +147,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job08_AnalyticsEvents()
+        public async Task AnalyticsEvents()
         {
             using (var client = Client())
             {
@@ -180,7 +180,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job09_PurchaseFlowTracking()
+        public async Task PurchaseFlowTracking()
         {
             using (var client = Client(c => c.Market = "standard"))
             {
@@ -207,7 +207,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job10_ExceptionReports()
+        public async Task ExceptionReports()
         {
             using (var client = Client())
             {
@@ -221,7 +221,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public void Job11_ResultsAndErrorText()
+        public void ResultsAndErrorText()
         {
             using (var client = Client())
             {
@@ -238,7 +238,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public void Job11_ExecuteReturnsOnABlockedUiThread()
+        public void ExecuteReturnsOnABlockedUiThread()
         {
             using (var client = Client())
             {
@@ -267,7 +267,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public void Job13_DeviceOwnedFlag()
+        public void DeviceOwnedFlag()
         {
             ElsaZaConfig config = Config();
             using (var client = new ElsaZaClient(config))
@@ -284,7 +284,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public void Job14_FileLogRollsOver()
+        public void FileLogRollsOver()
         {
             string logs = TempDir();
             using (var client = Client(c => { c.EnableFileLog = true; c.LogDirectory = logs; c.LogMaxBytes = 300; c.LogBackupCount = 2; }))

@@ -7,11 +7,11 @@ using static BelriLia.Sdk.Tests.Harness;
 
 namespace BelriLia.Sdk.Tests
 {
-    /// <summary>Jobs 29–36: purchases and entitlements.</summary>
+    /// <summary>Purchases and entitlements.</summary>
     public class PurchaseJobsTests
     {
         [Fact]
-        public async Task Job29_Orders()
+        public async Task Orders()
         {
             using (var client = Client(c => c.Market = "standard"))
             {
@@ -48,7 +48,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job30_BuyPage()
+        public async Task BuyPage()
         {
             using (var client = Client(c => c.AppDisplayName = "\tMy\u0001App "))
             {
@@ -66,7 +66,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job31_StoreReceiptsAnsweredUnpaid()
+        public async Task StoreReceiptsAnsweredUnpaid()
         {
             using (var client = Client())
             {
@@ -89,7 +89,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job32_MicrosoftStore()
+        public async Task MicrosoftStoreOffWindows()
         {
             using (var client = Client())
             {
@@ -112,7 +112,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job33_LicenceRefused()
+        public async Task LicenceRefused()
         {
             using (var client = Client())
             {
@@ -132,7 +132,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job34_TrialAndCredits()
+        public async Task TrialAndCredits()
         {
             using (var client = Client(c => c.Market = "standard"))
             {
@@ -146,7 +146,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job35_Coupons()
+        public async Task Coupons()
         {
             using (var client = Client())
             {
@@ -158,7 +158,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job36_WalletAndMyOrders()
+        public async Task WalletAndMyOrders()
         {
             using (var client = Client())
             {

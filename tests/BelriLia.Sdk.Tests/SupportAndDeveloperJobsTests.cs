@@ -8,11 +8,11 @@ using static BelriLia.Sdk.Tests.Harness;
 
 namespace BelriLia.Sdk.Tests
 {
-    /// <summary>Jobs 37–43: support and the developer console.</summary>
+    /// <summary>Support and the developer console.</summary>
     public class SupportAndDeveloperJobsTests
     {
         [Fact]
-        public async Task Job37_ContactDeveloper()
+        public async Task ContactDeveloper()
         {
             using (var client = Client())
             {
@@ -27,7 +27,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job38_Messages()
+        public async Task Messages()
         {
             using (var client = Client())
             {
@@ -56,7 +56,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job39_LogUploads()
+        public async Task LogUploads()
         {
             string logs = TempDir();
             using (var quiet = Client(c => c.LogDirectory = TempDir()))
@@ -90,7 +90,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job40_ProblemReports()
+        public async Task ProblemReports()
         {
             using (var client = Client())
             {
@@ -111,7 +111,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job41_DeveloperLoginAndApps()
+        public async Task DeveloperLoginAndApps()
         {
             using (var client = Client())
             {
@@ -134,7 +134,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job42_OrdersRefundsLicences()
+        public async Task OrdersRefundsLicences()
         {
             using (var client = Client())
             {
@@ -159,7 +159,7 @@ namespace BelriLia.Sdk.Tests
         }
 
         [Fact]
-        public async Task Job43_StatisticsAndFinance()
+        public async Task StatisticsAndFinance()
         {
             using (var client = Client())
             {

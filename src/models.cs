@@ -1,7 +1,5 @@
-using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BelriLia.Sdk
